@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Xunit;
 using Xunit.Abstractions;
 using Xunit.Sdk;
@@ -61,8 +62,9 @@ namespace Tests
         [Fact]
         public void Job3_OnlyBrazilianLoadsAreCorrectedWhileEnabled()
         {
-            Assert.Contains("menu_settings = Settings", Run("language English", "show menu_settings", "show item_sword"));
-            Assert.Contains("item_sword = [item_sword]", output.ToString());
+            string english = Run("language English", "show menu_settings", "show item_sword");
+            Assert.Contains("menu_settings = Settings", english);
+            Assert.Contains("item_sword = [item_sword]", english);
 
             string corrected = Run("language Portuguese_Brazilian", "show menu_settings", "show item_sword");
             Assert.Contains("menu_settings = Configurações", corrected);
@@ -80,7 +82,7 @@ namespace Tests
         public void Job4a_ShortcutRestoresAndReappliesOnce()
         {
             Run("show menu_settings", "show item_sword");
-            typeof(Localization).GetMethod("AddWord", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic)
+            typeof(Localization).GetMethod("AddWord", BindingFlags.Instance | BindingFlags.NonPublic)
                 .Invoke(host.Localization, new object[] { "menu_quit", "Sair agora" });
 
             string off = Run("keys LeftShift T", "keys LeftShift T", "show menu_settings", "show item_sword", "show menu_quit");
