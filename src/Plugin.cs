@@ -188,9 +188,9 @@ namespace TraducaoPTBR
                 int split = line.IndexOf('\t');
                 if (split <= 0)
                   continue;
-                string original = line.Substring(0, split);
+                string key = line.Substring(0, split);
                 string translation = line.Substring(split + 1).Replace('⏎', '\n');
-                result[original] = translation;
+                result[key] = translation;
               }
             }
             return result;
