@@ -134,9 +134,7 @@ namespace TraducaoPTBR
         /// </summary>
         private static void RefreshVisibleText(Localization localization)
         {
-            var handler = Localization.OnLanguageChange;
-            if (handler != null)
-                handler();
+            Localization.OnLanguageChange?.Invoke();
 
             Canvas[] canvases = UnityEngine.Object.FindObjectsOfType<Canvas>();
             for (int i = 0; i < canvases.Length; ++i)
@@ -218,8 +216,7 @@ namespace TraducaoPTBR
             absentOriginals.Clear();
             foreach (KeyValuePair<string, string> pair in corrections)
             {
-                string value;
-                if (translations.TryGetValue(pair.Key, out value))
+                if (translations.TryGetValue(pair.Key, out string value))
                     originals[pair.Key] = value;
                 else
                     absentOriginals.Add(pair.Key);
@@ -250,12 +247,10 @@ namespace TraducaoPTBR
             // changed since Apply is left alone. A key found in neither record is not touched.
             foreach (KeyValuePair<string, string> pair in corrections)
             {
-                string current;
-                if (!translations.TryGetValue(pair.Key, out current) || current != pair.Value)
+                if (!translations.TryGetValue(pair.Key, out string current) || current != pair.Value)
                     continue;
 
-                string original;
-                if (originals.TryGetValue(pair.Key, out original))
+                if (originals.TryGetValue(pair.Key, out string original))
                     translations[pair.Key] = original;
                 else if (absentOriginals.Contains(pair.Key))
                     translations.Remove(pair.Key);
